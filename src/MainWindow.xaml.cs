@@ -1110,7 +1110,6 @@ namespace MahAppsExample1
                     int cnt = 0;
                     try
                     {
-                        int maxnum = arrayData.Length;
                         //Send device reset command.
                         listenState = "writereset";
                         reset = -1;
@@ -1144,6 +1143,16 @@ namespace MahAppsExample1
                     }
                     catch (Exception) { writing = false; response.Insert(0, "Failed to send reset\n"); }
                     response.Insert(0, "Reset done\n");
+
+                    // As in GSMSend2, an empty table stops here, right after the user reset, and
+                    // maxProgressStatus = 0 lets the progress timer finish on its next tick.
+                    if (dataGridCount == 0)
+                    {
+                        writing = false;
+                        pingConnectionTimer.Start();
+                        maxProgressStatus = 0;
+                        return;
+                    }
 
                     //Loop through users, send each one.
                     try
@@ -1563,9 +1572,8 @@ namespace MahAppsExample1
                 {
                     //Open the device path.
                     bool opened = false;
-                    // Each pass waits 1 s before trying to open. If the first pass does not open
-                    // the port, the method returns, so later passes run only after a successful
-                    // open.
+                    // Each pass waits 1 s before trying to open. The loop ends once the port is
+                    // open, and the method returns when the fourth try has failed.
                     for(int i = 0; i < 4; i++)
                     {
                         Thread.Sleep(1000);
@@ -1582,7 +1590,8 @@ namespace MahAppsExample1
                             }
                             catch (Exception) { }
                         }
-                        if (!opened)
+                        if (opened) break;
+                        if (i == 3)
                         {
                             try
                             {
@@ -2367,7 +2376,7 @@ namespace MahAppsExample1
         **/
         private static void modifyArrayData(int index)
         {
-            // Renumbers every row from index onwards by subtracting one from its leading digit. It
+            // Renumbers every row from index onwards by subtracting one from its row number. It
             // stops at the first empty entry, which ends the clipboard rows.
             for (int i = 0; i < arrayData.Length; i++)
             {
@@ -2377,12 +2386,12 @@ namespace MahAppsExample1
                     // The trailing empty entry left by splitting newline-terminated clipboard text
                     // stops the renumbering here.
                     if (item == "") return;
-                    // Only the first character is treated as the row number. That means a
-                    // two-digit row number such as "12,..." has only its leading digit decremented
-                    // ("12" becomes "02").
-                    int ind = Convert.ToInt32(item.Substring(0, 1));
+                    // The row number is everything before the first comma, so "12,..." becomes
+                    // "11,...".
+                    int comma = item.IndexOf(',');
+                    int ind = Convert.ToInt32(item.Substring(0, comma));
                     ind -= 1;
-                    arrayData[i] = ind.ToString() + item.Substring(1);
+                    arrayData[i] = ind.ToString() + item.Substring(comma);
                 }
             }
         }
