@@ -2570,10 +2570,9 @@ namespace MahAppsExample1
         {
             try
             {
-                // Reads the two characters after the 6-character "+CSQ: " prefix. For "+CSQ:
-                // 17,99" this gives 17. A one-digit value leaves "7,", which fails to convert, and
-                // the exception leaves signalStrength unchanged.
-                int str = Convert.ToInt32(line.Substring(6, 2));
+                // Reads the value between the 6-character "+CSQ: " prefix and the comma. For
+                // "+CSQ: 17,99" this gives 17, and for "+CSQ: 7,99" it gives 7.
+                int str = Convert.ToInt32(line.Substring(6, line.IndexOf(',') - 6));
                 // Scales the 0..31 reading to a percentage. 17 / 31 * 100 = 54.8, which rounds to
                 // 55.
                 var perc = (float)str / 31 * 100;
@@ -2775,20 +2774,19 @@ namespace MahAppsExample1
         private static void analyseUsersCountResponse(string line)
         {
             int indeks = line.IndexOf("Users:");
-            // Takes at most 3 characters after "Users:" and removes a semicolon, so counts up to 3
-            // digits are read. For example, "Users:25;" gives 25.
-            string substring = line.Substring(indeks + 6, 3);
+            // Takes the run of digits right after "Users:", whatever its length and whatever
+            // follows it. For example, "Users:5;Max:256" gives 5.
+            string substring = Regex.Match(line.Substring(indeks + 6), @"^\s*\d+").Value;
             int number = 0;
 
-            substring = substring.Replace(";", "").Trim();
             if (Int32.TryParse(substring, out number))
                 maxProgressStatus = number;
             else
                 maxProgressStatus = 256;
 
-            // A failed parse also leaves number at 0, so it takes this path and no read thread is
-            // started.
-            if(number == 0)//Stop right away, if count is 0
+            // A failed parse leaves maxProgressStatus at 256, so the read starts and runs until the
+            // device answers "empty".
+            if(maxProgressStatus == 0)//Stop right away, if count is 0
             {
                 Application.Current.Dispatcher.Invoke(DispatcherPriority.ApplicationIdle, (Action)delegate
                 {
