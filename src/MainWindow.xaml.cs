@@ -2247,6 +2247,7 @@ namespace MahAppsExample1
                 clearTableConfirmDialog.Visibility = Visibility.Visible;
                 createNewConfirmOK.Visibility = Visibility.Visible;
                 createNewConfirmCancel.Visibility = Visibility.Visible;
+                confirmText.Text = "      Existing table not saved. Pressing OK will overwrite all data.";
                 dialogContext = "openfile";
             }
             else
@@ -3240,10 +3241,12 @@ namespace MahAppsExample1
                 usbConnected = -1;
                 gsmLinked = -1;
                 connectionStateChanged = true;
+                Mouse.OverrideCursor = null;
                 return;
             }
             else
             {
+                Mouse.OverrideCursor = null;
                 return;
             }
             gsmConnectionProgressRing.Visibility = Visibility.Visible;
@@ -3692,7 +3695,7 @@ namespace MahAppsExample1
             deviceInfo += "log_time\t" + preciseLogtime + "\r\n";
             deviceInfo += "\r\n### Logs ###\r\n";
             // Log lines from the device are separated by CR, which becomes CRLF in the saved file.
-            deviceInfo += logResponse.Replace("\r", "\r\n");
+            deviceInfo += logResponse.ToString().Replace("\r", "\r\n");
 
             // Create a file for user input
             try
