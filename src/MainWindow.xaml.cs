@@ -131,8 +131,7 @@ namespace MahAppsExample1
         };
 
         /// <summary>
-        /// The second argument makes decoding throw on invalid bytes. The listeners catch that and
-        /// fall back to an ASCII drain.
+        /// The second argument makes decoding throw on invalid bytes.
         /// </summary>
         private static Encoding utf8_enc = new UTF8Encoding(true, true);
         private static Encoding ascii_enc = new ASCIIEncoding();
@@ -255,10 +254,11 @@ namespace MahAppsExample1
                 }
             }
             catch (Exception) { responseLineContainer = "none";
+                Encoding enc = S_port_data.Encoding;
                 S_port_data.Encoding = ascii_enc;
                 try { S_port_data.ReadExisting(); }
                 catch (Exception) { }
-                S_port_data.Encoding = utf8_enc;
+                S_port_data.Encoding = enc;
             }
         }
 
@@ -517,8 +517,9 @@ namespace MahAppsExample1
         
         private static void cleanBuffer(SerialPort port)
         {
-            // Switches to ASCII for the drain so that invalid UTF-8 bytes cannot throw again. The
-            // UTF-8 encoding is restored afterwards even if the drain fails.
+            // Switches to ASCII for the drain. The port's own encoding is restored afterwards even
+            // if the drain fails.
+            Encoding enc = port.Encoding;
             port.Encoding = ascii_enc;
             try {
                 string response = port.ReadLine();
@@ -528,7 +529,7 @@ namespace MahAppsExample1
                 string all = port.ReadExisting();
             }
             catch (Exception) { }
-            port.Encoding = utf8_enc;
+            port.Encoding = enc;
         }
 
 
@@ -1134,6 +1135,8 @@ namespace MahAppsExample1
                                 {
                                     response.Insert(0, "Failed to send reset\n");
                                     writing = false;
+                                    userCancel = true;
+                                    pingConnectionTimer.Start();
                                     return;
                                 }
                                 cnt++;
@@ -1141,7 +1144,14 @@ namespace MahAppsExample1
                         }
 
                     }
-                    catch (Exception) { writing = false; response.Insert(0, "Failed to send reset\n"); }
+                    catch (Exception)
+                    {
+                        writing = false;
+                        response.Insert(0, "Failed to send reset\n");
+                        userCancel = true;
+                        pingConnectionTimer.Start();
+                        return;
+                    }
                     response.Insert(0, "Reset done\n");
 
                     // As in GSMSend2, an empty table stops here, right after the user reset, and
@@ -1169,8 +1179,8 @@ namespace MahAppsExample1
                         wrongResponse = false;
                         int arrayCnt = 0;
                         int progress = 0;
-                        // progress walks arrayData, including its final entry. The progress bar,
-                        // however, uses Length - 1 as its maximum.
+                        // progress walks arrayData up to the trailing empty entry, which sends
+                        // nothing and only waits for the reply to the last row.
                         while (progress < arrayData.Length && !closeConn)
                         {
                             Thread.Sleep(500);
@@ -1202,6 +1212,7 @@ namespace MahAppsExample1
                                 // Records the 1-based position of the rejected row.
                                 // analyseWrongResponse later counts these entries by their commas.
                                 if (wrongResponse && progress != 0) wrongResponseString += progress.ToString() + ",";
+                                if (arrayData[progress] == "") break;
                                 arrayCnt++;
                                 progress++;
                                 responseReceived = false;
@@ -1347,8 +1358,10 @@ namespace MahAppsExample1
                         for (int i = 0; i < cmdsize; i++)
                         {
                             commandReceived = -1;
-                            // No timeout: this loop waits until the listener sets commandReceived
-                            // to 1 or closeConn is raised.
+                            // This loop waits until the listener sets commandReceived to 1 or
+                            // closeConn is raised. Any reply line restarts the count, and about 10
+                            // s without one (more than 20 checks at 500 ms) fails the request.
+                            int cnt = 0, received = responseContainer.Length;
                             while (!closeConn)
                             {
                                 Thread.Sleep(500);
@@ -1393,6 +1406,12 @@ namespace MahAppsExample1
                                 {
                                     break;
                                 }
+                                else if (responseContainer.Length != received)
+                                {
+                                    received = responseContainer.Length;
+                                    cnt = 0;
+                                }
+                                else if (++cnt > 20) throw new TimeoutException();
                             }
                             
                         }
@@ -1464,6 +1483,7 @@ namespace MahAppsExample1
                     {
                         connectionResponse.Insert(0, "Failed to send command\n");
                         response.Insert(0, "Exception (3)\n");
+                        pingConnectionTimer.Start();
                     }
                 }
                 catch (UnauthorizedAccessException)
@@ -1636,6 +1656,7 @@ namespace MahAppsExample1
                                 {
                                     response.Insert(0, "Failed to reset users\n");
                                     writing = false;
+                                    userCancel = true;
                                     pingConnectionTimer.Start();
                                     return;
                                 }
@@ -1648,6 +1669,9 @@ namespace MahAppsExample1
                     {
                         response.Insert(0, "Exception (5)\n");
                         writing = false;
+                        userCancel = true;
+                        pingConnectionTimer.Start();
+                        return;
                     }
                     response.Insert(0, "Reset done\n");
 
@@ -1705,6 +1729,7 @@ namespace MahAppsExample1
                                 line = line.Trim() + "*" + crcString + "\r\n";
 
                                 if (wrongResponse && progress != 0) wrongResponseString += progress.ToString() + ",";
+                                if (arrayData[progress] == "") break;
                                 arrayCnt++;
                                 progress++;
                                 responseReceived = false;
@@ -2901,11 +2926,13 @@ namespace MahAppsExample1
             byte num = 0;
             string crc = "";
 
-            foreach (char element in sub)
+            foreach (byte element in System.Text.Encoding.GetEncoding(1252).GetBytes(sub))
             {
-                // The sum is kept in a byte, so it wraps modulo 256. For "1,12": 49 + 44 + 49 + 50
-                // = 192, which is 0xC0, so the result is "C0".
-                num += Convert.ToByte(element);
+                // Sums the code page 1252 bytes that the port sends, so a character outside that
+                // page counts as the '?' that goes out. The sum is kept in a byte, so it wraps
+                // modulo 256. For "1,12": 49 + 44 + 49 + 50 = 192, which is 0xC0, so the result is
+                // "C0".
+                num += element;
             }
             crc = num.ToString("X2");
 
