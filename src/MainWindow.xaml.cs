@@ -522,11 +522,11 @@ namespace MahAppsExample1
             Encoding enc = port.Encoding;
             port.Encoding = ascii_enc;
             try {
-                string response = port.ReadLine();
+                port.ReadLine();
                 // Writes a dummy line before ReadExisting. Any reply it provokes is read and
                 // discarded along with the rest.
                 port.WriteLine("abc");
-                string all = port.ReadExisting();
+                port.ReadExisting();
             }
             catch (Exception) { }
             port.Encoding = enc;
@@ -1170,7 +1170,7 @@ namespace MahAppsExample1
                         listenState = "writeusers";
                         responseReceived = true;
                         string line = "";
-                        string fullline, crcString;
+                        string crcString;
                         responseLineContainer = "";
                         wrongResponseString = "";
                         cnt = 0;
@@ -1186,23 +1186,12 @@ namespace MahAppsExample1
                             Thread.Sleep(500);
                             if (responseReceived) //Device has given the answer, proceed
                             {
-                                Regex regex = new Regex(Regex.Escape(","));
-                                line = line.Trim();
-                                fullline = line;
-                                crcString = "";
-                                crcString =
-                                    line.Length <= 2
-                                    ? ""
-                                    : line.Substring(line.Length - 2);
-
                                 // The previous row was rejected, so the rows still to send are
                                 // renumbered one lower. The arrayCnt - 1 index points at the row
                                 // that failed.
                                 if (wrongResponse) modifyArrayData(arrayCnt - 1);  
 
                                 line = "MK+USER=" + arrayData[progress];
-
-                                string lineHex = converToHexa(line);
 
                                 // The checksum covers the text after "MK+USER=", and it is
                                 // appended after a '*' separator.
@@ -1696,7 +1685,7 @@ namespace MahAppsExample1
                         listenState = "writeusers";
                         responseReceived = true;
                         retry = false;
-                        string line = "", fullline = "", crcString = "";
+                        string line = "", crcString = "";
                         responseLineContainer = "";
 
                         cnt = 0;
@@ -1715,12 +1704,6 @@ namespace MahAppsExample1
 
                             if (responseReceived) //Device has given the answer, proceed
                             {
-                                Regex regex = new Regex(Regex.Escape(","));
-                                line = line.Trim();
-                                crcString =
-                                    line.Length <= 2
-                                    ? ""
-                                    : line.Substring(line.Length - 2);
                                 if (wrongResponse) modifyArrayData(arrayCnt - 1);
                                 line = "MK+USER=" + arrayData[progress];
 
@@ -2018,7 +2001,7 @@ namespace MahAppsExample1
                 Application.Current.Dispatcher.Invoke(DispatcherPriority.ApplicationIdle, (Action)delegate
                 {
                     // Percentage of rows handled. For example, 3 of 12 shows 25.
-                    mainProgresssBar.Value = 100 * (float)progressStatus / (float)maxProgressStatus;
+                    mainProgresssBar.Value = 100 * (float)progressStatus / maxProgressStatus;
                 });
                 string userWord = usersString + " " + progressStatus + " user";
                 if (progressStatus != 1) userWord += "s";
@@ -2863,7 +2846,6 @@ namespace MahAppsExample1
 
             myGridCollection.Clear();
             row_count = 1;
-            string[] lines = responseContainer.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
             string line = "";
             // Splits responseContainer on each CR or LF character, so a CRLF pair yields one line
             // and then one that is empty.
@@ -2924,7 +2906,6 @@ namespace MahAppsExample1
             // the user record itself is summed. For "MK+USER=1,12" the summed part is "1,12".
             string sub = input_string.Substring(8);
             byte num = 0;
-            string crc = "";
 
             foreach (byte element in System.Text.Encoding.GetEncoding(1252).GetBytes(sub))
             {
@@ -2934,11 +2915,7 @@ namespace MahAppsExample1
                 // "C0".
                 num += element;
             }
-            crc = num.ToString("X2");
-
-            // Parsing the two hex digits back and formatting them again gives the same two
-            // uppercase digits, so this returns the same value as crc.
-            return Byte.Parse(crc, System.Globalization.NumberStyles.HexNumber).ToString("X2");
+            return num.ToString("X2");
         }
 
         //Gets the logs count from response string.
@@ -3024,7 +3001,7 @@ namespace MahAppsExample1
 
         private void convertSessionTimer()
         {
-            var time = TimeSpan.FromSeconds((double)sessionTimerCounter);
+            var time = TimeSpan.FromSeconds(sessionTimerCounter);
             var stringTime = time.ToString(@"mm\:ss");
             string current_text = topBarConnectionText.Text;
             if (current_text[current_text.Length - 1] == ')')
@@ -3207,11 +3184,8 @@ namespace MahAppsExample1
         //Analyse the device status response.
         private static void analyseDeviceStatus(string line)
         {
-            Regex rgx = new Regex(@"\s+");
-            string output = rgx.Replace(line, "");
-            // The split uses the raw line, not the whitespace-stripped output. The UI reads
-            // indexes 0..7 unconditionally, so the reply must contain at least 8 fields. Index 8
-            // is shown only when present.
+            // The UI reads indexes 0..7 unconditionally, so the reply must contain at least 8
+            // fields. Index 8 is shown only when present.
             deviceStatusArray = line.Split(new[] { ';' });
             // Strips a 12-character prefix from the first field so only its value is shown.
             deviceStatusArray[0] = deviceStatusArray[0].Substring(12);
@@ -3508,15 +3482,14 @@ namespace MahAppsExample1
         //Reads the setting's fields and stores them into backend arrays for further operations.
         private void getSettingsFields()
         {
-            string testy = "0";
-            relaybutton = testy;
-            relaysms = testy;
-            atadelay = testy;
-            autoreset = testy;
-            autostatus = testy;
-            relaypulse = testy;
-            usermode = testy;
-            ownernumber = testy;
+            relaybutton = "0";
+            relaysms = "0";
+            atadelay = "0";
+            autoreset = "0";
+            autostatus = "0";
+            relaypulse = "0";
+            usermode = "0";
+            ownernumber = "0";
 
             // An empty owner number, or one containing "All", is sent as "0".
             if (ownerNumBox.Text == "" || ownerNumBox.Text.Contains("All")) ownernumber = "0";
@@ -3680,7 +3653,7 @@ namespace MahAppsExample1
                 // "1" enables USB, in the same form that saveConfigFile writes ("USB\t1").
                 gsmPortName = configStrArray[0].Trim();
                 if (configStrArray.Length > 1)
-                    usbEnabled = (configStrArray[1].Trim().Contains("1") ? 1 : 0) != 0;
+                    usbEnabled = configStrArray[1].Trim().Contains("1");
             }
             catch (Exception) { }
 
@@ -3710,8 +3683,8 @@ namespace MahAppsExample1
         {
             string dir = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
             checkDirExist(dir, logs_folder);
-            string logtime = Convert.ToString(DateTime.Now.ToString("ddMMyy_HHmm"));
-            string preciseLogtime = Convert.ToString(DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss"));
+            string logtime = DateTime.Now.ToString("ddMMyy_HHmm");
+            string preciseLogtime = DateTime.Now.ToString("dd-MM-yyyy HH:mm:ss");
             string Main_file_name = "Log_" + deviceNumBox.Text + "_" + logtime;
             string LogFilepath = dir + "/" + logs_folder + "/" + Main_file_name + ".txt";
             
