@@ -2791,10 +2791,10 @@ namespace MahAppsExample1
             if (Int32.TryParse(substring, out number))
                 maxProgressStatus = number;
             else
-                maxProgressStatus = 256;
+                maxProgressStatus = maxMemorySlots;
 
-            // A failed parse leaves maxProgressStatus at 256, so the read starts and runs until the
-            // device answers "empty".
+            // A failed parse leaves maxProgressStatus at maxMemorySlots, so the read starts and runs
+            // until the device answers "empty".
             if(maxProgressStatus == 0)//Stop right away, if count is 0
             {
                 Application.Current.Dispatcher.Invoke(DispatcherPriority.ApplicationIdle, (Action)delegate
