@@ -140,8 +140,8 @@ namespace MahAppsExample1
                                    new System.Text.DecoderExceptionFallback());
 
         private static List<string> readUsers = new List<string>();
-        private static SerialPort SerialPort1;
-        private static SerialPort SerialPort2;
+        private static SerialPort usbSerialPort;
+        private static SerialPort gsmSerialPort;
         private static SerialPort S_port_data;
         private static SerialPort S_port;
 
@@ -432,7 +432,7 @@ namespace MahAppsExample1
         {
             try
             {
-                var line = SerialPort2.ReadLine();
+                var line = gsmSerialPort.ReadLine();
                 if (line == "") return;
                 responseContainer += line;
                 response.Insert(0, "response: " + line);
@@ -494,7 +494,7 @@ namespace MahAppsExample1
         {
             try
             {
-                var line = SerialPort1.ReadLine();
+                var line = usbSerialPort.ReadLine();
                 if (line == "") return;
                 response.Insert(0, "response: " + line);
                 if (listenState == "connect")
@@ -509,7 +509,7 @@ namespace MahAppsExample1
                 }
             }
             catch (Exception) {
-                cleanBuffer(SerialPort1);
+                cleanBuffer(usbSerialPort);
             }
 
         }
@@ -545,8 +545,8 @@ namespace MahAppsExample1
             closeConn = true;
             pingConnectionTimer.Stop();
             try {
-                SerialPort2.Close();
-                SerialPort1.Close();
+                gsmSerialPort.Close();
+                usbSerialPort.Close();
             } catch (Exception) { reading = false; }
 
             // Waits 1 s after closing the connection ports so that the same COM port can be
@@ -682,7 +682,7 @@ namespace MahAppsExample1
                 });
                 return;
             }
-            try { SerialPort2.Close(); } catch (Exception) { }
+            try { gsmSerialPort.Close(); } catch (Exception) { }
 
             ports = SerialPort.GetPortNames();
             resortComPorts(ports);
@@ -692,21 +692,21 @@ namespace MahAppsExample1
             {
                 
                 response.Insert(0, portName + "\n");
-                using (SerialPort2 = new SerialPort
+                using (gsmSerialPort = new SerialPort
                                 (portName, 9600, Parity.None, 8, StopBits.One))
                 {
-                    SerialPort2.Encoding = System.Text.Encoding.GetEncoding(1252);
-                    SerialPort2.DataReceived += new SerialDataReceivedEventHandler(DataReceived_Connect);
-                    SerialPort2.Handshake = Handshake.None;
-                    SerialPort2.ReadTimeout = 600;
-                    SerialPort2.WriteTimeout = 600;
+                    gsmSerialPort.Encoding = System.Text.Encoding.GetEncoding(1252);
+                    gsmSerialPort.DataReceived += new SerialDataReceivedEventHandler(DataReceived_Connect);
+                    gsmSerialPort.Handshake = Handshake.None;
+                    gsmSerialPort.ReadTimeout = 600;
+                    gsmSerialPort.WriteTimeout = 600;
 
                     try
                     {
                         //Open the device path.
-                        if (!SerialPort2.IsOpen)
+                        if (!gsmSerialPort.IsOpen)
                         {
-                            try { SerialPort2.Open(); }
+                            try { gsmSerialPort.Open(); }
                             catch (Exception) {
                                 response.Insert(0, "Port already open\n");
                                 continue;
@@ -728,16 +728,16 @@ namespace MahAppsExample1
                             {
                                 if (gsmConnected == -1) //not sent yet
                                 {
-                                    SerialPort2.DiscardInBuffer();
-                                    SerialPort2.DiscardOutBuffer();
-                                    SerialPort2.WriteLine(command);
+                                    gsmSerialPort.DiscardInBuffer();
+                                    gsmSerialPort.DiscardOutBuffer();
+                                    gsmSerialPort.WriteLine(command);
                                     response.Insert(0, command.Trim() + "\n");
                                     connect_cnt = 0;
                                     gsmConnected = 0;
                                 }
                                 else if (gsmConnected == 1)//Modem found.
                                 {
-                                    gsmPortName = SerialPort2.PortName;
+                                    gsmPortName = gsmSerialPort.PortName;
                                     modemStateChanged = true;
                                     // An MK+VER reply marks both the modem and the device as
                                     // reached, so the connection completes here without dialing.
@@ -746,7 +746,7 @@ namespace MahAppsExample1
                                         response.Insert(0, "GSM Connected\n");
                                         connectionStateChanged = true;
                                         currentPortName = gsmPortName;
-                                        S_port = SerialPort2;
+                                        S_port = gsmSerialPort;
                                         saveConfigFile();
                                         pingConnectionTimer.Start();
                                         return;
@@ -821,9 +821,9 @@ namespace MahAppsExample1
                                 {
                                     string callcommand = "ATD" + deviceNumber + "\r\n";
                                     response.Insert(0, "send: " + callcommand);
-                                    SerialPort2.DiscardInBuffer();
-                                    SerialPort2.DiscardOutBuffer();
-                                    SerialPort2.WriteLine(callcommand);
+                                    gsmSerialPort.DiscardInBuffer();
+                                    gsmSerialPort.DiscardOutBuffer();
+                                    gsmSerialPort.WriteLine(callcommand);
                                     gsm_connect_cnt = 0;
                                     gsmLinked = 0;
                                 }
@@ -839,7 +839,7 @@ namespace MahAppsExample1
                                     // than 5 further seconds the attempt is given up.
                                     if (gsm_connect_cnt > 50)
                                     {
-                                        SerialPort2.WriteLine("MK+VER\r\n");
+                                        gsmSerialPort.WriteLine("MK+VER\r\n");
                                         response.Insert(0, "send: MK+VER\r\n");
                                         listenState = "link_check";
                                         connectCnt = 0;
@@ -871,12 +871,12 @@ namespace MahAppsExample1
                                 connectionResponse.Insert(0, "GSM Connected\n");
                                 connectionStateChanged = true;
                                 currentPortName = gsmPortName;
-                                S_port = SerialPort2;
+                                S_port = gsmSerialPort;
                             }
 
                             try
                             {
-                                SerialPort2.Close();
+                                gsmSerialPort.Close();
                                 // Even on success the modem port is closed here. Later commands
                                 // reopen it through currentPortName.
                                 if (gsmLinked != 1)
@@ -957,7 +957,7 @@ namespace MahAppsExample1
                 connectionResponse.Insert(0, "Connection closed\n");
                 return;
             }
-            try { SerialPort1.Close(); } catch (Exception) { }
+            try { usbSerialPort.Close(); } catch (Exception) { }
 
             ports = SerialPort.GetPortNames();
 
@@ -977,21 +977,21 @@ namespace MahAppsExample1
             {
                 
                 response.Insert(0, portName + "\n");
-                using (SerialPort1 = new SerialPort
+                using (usbSerialPort = new SerialPort
                                 (portName, 9600, Parity.None, 8, StopBits.One))
                 {
-                    SerialPort1.Encoding = System.Text.Encoding.GetEncoding(1252);
-                    SerialPort1.DataReceived += new SerialDataReceivedEventHandler(USB_DataReceived_Connect);
-                    SerialPort1.Handshake = Handshake.None;
-                    SerialPort1.ReadTimeout = 600;
-                    SerialPort1.WriteTimeout = 600;
+                    usbSerialPort.Encoding = System.Text.Encoding.GetEncoding(1252);
+                    usbSerialPort.DataReceived += new SerialDataReceivedEventHandler(USB_DataReceived_Connect);
+                    usbSerialPort.Handshake = Handshake.None;
+                    usbSerialPort.ReadTimeout = 600;
+                    usbSerialPort.WriteTimeout = 600;
 
                     try
                     {
                         //Open the device path.
-                        if (!SerialPort1.IsOpen)
+                        if (!usbSerialPort.IsOpen)
                         {
-                            try { SerialPort1.Open(); }
+                            try { usbSerialPort.Open(); }
                             catch (Exception) { response.Insert(0, "Port already open\n"); }
                         }
 
@@ -1008,13 +1008,13 @@ namespace MahAppsExample1
 
                                 if (usbConnected == -1) //not sent yet
                                 {
-                                    SerialPort1.WriteLine("MK+VER\r\n");
+                                    usbSerialPort.WriteLine("MK+VER\r\n");
                                     response.Insert(0, "send: MK+VER\r\n");
                                     usbConnected = 0;
                                 }
                                 if (usbConnected == 1)//Connection established.
                                 {
-                                    usbPortName = SerialPort1.PortName;
+                                    usbPortName = usbSerialPort.PortName;
                                     break;
                                 }
                                 else if (usbConnected == 0) //Handshake in progress.
@@ -1043,17 +1043,17 @@ namespace MahAppsExample1
                             {
                                 response.Insert(0, "USB Connected");
                                 connectionResponse.Insert(0, "USB Connected\n");
-                                S_port = SerialPort1;
+                                S_port = usbSerialPort;
                                 currentPortName = usbPortName;
                                 Thread.Sleep(500);
                                 try
                                 {
-                                    SerialPort1.Close();
+                                    usbSerialPort.Close();
                                     return;
                                 }
                                 catch (Exception) { }
                             }
-                            try { SerialPort1.Close(); } catch (Exception) { }
+                            try { usbSerialPort.Close(); } catch (Exception) { }
                         }
                         catch (Exception) { }
                     }
@@ -1076,30 +1076,30 @@ namespace MahAppsExample1
             Function which sends the user numbers from table to the device over USB.
         **/
         //Send the given users list to the device over COM.
-        private static void USBSend2()
+        private static void USBSend()
         {
             pingConnectionTimer.Stop();
             writing = true;
-            try { SerialPort1.Close(); } catch (Exception) { writing = false; }
+            try { usbSerialPort.Close(); } catch (Exception) { writing = false; }
 
             response.Insert(0, usbPortName + "\n");
             Thread.Sleep(1000);
-            using (SerialPort1 = new SerialPort
+            using (usbSerialPort = new SerialPort
                                 (usbPortName, 9600, Parity.None, 8, StopBits.One))
             {
-                S_port_data = SerialPort1;
-                SerialPort1.Encoding = System.Text.Encoding.GetEncoding(1252);
-                SerialPort1.DataReceived += new SerialDataReceivedEventHandler(SerialPort_DataReceived);
-                SerialPort1.Handshake = Handshake.None;
-                SerialPort1.ReadTimeout = 500;
-                SerialPort1.WriteTimeout = 500;
+                S_port_data = usbSerialPort;
+                usbSerialPort.Encoding = System.Text.Encoding.GetEncoding(1252);
+                usbSerialPort.DataReceived += new SerialDataReceivedEventHandler(SerialPort_DataReceived);
+                usbSerialPort.Handshake = Handshake.None;
+                usbSerialPort.ReadTimeout = 500;
+                usbSerialPort.WriteTimeout = 500;
 
                 try
                 {
                     //Open the device path.
-                    if (!SerialPort1.IsOpen)
+                    if (!usbSerialPort.IsOpen)
                     {
-                        try { SerialPort1.Open(); }
+                        try { usbSerialPort.Open(); }
                         catch (Exception)
                         {
                             response.Insert(0, "Exception (1)\n");
@@ -1121,7 +1121,7 @@ namespace MahAppsExample1
                             if (reset == -1) //not sent yet
                             {
                                 reset = 0;
-                                SerialPort1.WriteLine("MK+USERRESET\r\n");
+                                usbSerialPort.WriteLine("MK+USERRESET\r\n");
                                 response.Insert(0, "send: MK+USERRESET\n");
                             }
                             else if (reset == 1)//Reset confirmed.
@@ -1154,7 +1154,7 @@ namespace MahAppsExample1
                     }
                     response.Insert(0, "Reset done\n");
 
-                    // As in GSMSend2, an empty table stops here, right after the user reset, and
+                    // As in GSMSend, an empty table stops here, right after the user reset, and
                     // maxProgressStatus = 0 lets the progress timer finish on its next tick.
                     if (dataGridCount == 0)
                     {
@@ -1207,7 +1207,7 @@ namespace MahAppsExample1
                                 responseReceived = false;
                                 response.Insert(0, "send: " + line.Trim() + "\n");
                                 wrongResponse = false;
-                                SerialPort1.WriteLine(line);
+                                usbSerialPort.WriteLine(line);
 
                                 cnt = 0;
                             }
@@ -1219,7 +1219,7 @@ namespace MahAppsExample1
                                     // After about 3 s without a reply (more than 5 checks at 500
                                     // ms each), stale input is drained and the next row is sent
                                     // anyway.
-                                    cleanBuffer(SerialPort1);
+                                    cleanBuffer(usbSerialPort);
                                     responseReceived = true;
                                     cnt = 0;
                                 }
@@ -1230,7 +1230,7 @@ namespace MahAppsExample1
                         Thread.Sleep(200);
                         try
                         {
-                            SerialPort1.Close();
+                            usbSerialPort.Close();
                             writing = false;
                             pingConnectionTimer.Start();
                             return;
@@ -1264,7 +1264,7 @@ namespace MahAppsExample1
         private static void sendCommandCOM()
         {
             pingConnectionTimer.Stop();
-            try { SerialPort2.Close(); SerialPort1.Close(); } catch (Exception) { }
+            try { gsmSerialPort.Close(); usbSerialPort.Close(); } catch (Exception) { }
             Thread.Sleep(1000);
             try
             {
@@ -1562,20 +1562,20 @@ namespace MahAppsExample1
 
 
         //Send the given users list to the device over GSM.
-        private static void GSMSend2()
+        private static void GSMSend()
         {
             writing = true;
             pingConnectionTimer.Stop();
-            try { SerialPort2.Close(); } catch (Exception) { writing = false; }
-            using (SerialPort2 = new SerialPort
+            try { gsmSerialPort.Close(); } catch (Exception) { writing = false; }
+            using (gsmSerialPort = new SerialPort
                             (gsmPortName, 9600, Parity.None, 8, StopBits.One))
             {
-                SerialPort2.Encoding = System.Text.Encoding.GetEncoding(1252);
-                S_port_data = SerialPort2;
-                SerialPort2.DataReceived += new SerialDataReceivedEventHandler(SerialPort_DataReceived);
-                SerialPort2.Handshake = Handshake.None;
-                SerialPort2.ReadTimeout = 500;
-                SerialPort2.WriteTimeout = 500;
+                gsmSerialPort.Encoding = System.Text.Encoding.GetEncoding(1252);
+                S_port_data = gsmSerialPort;
+                gsmSerialPort.DataReceived += new SerialDataReceivedEventHandler(SerialPort_DataReceived);
+                gsmSerialPort.Handshake = Handshake.None;
+                gsmSerialPort.ReadTimeout = 500;
+                gsmSerialPort.WriteTimeout = 500;
 
                 try
                 {
@@ -1590,11 +1590,11 @@ namespace MahAppsExample1
                         {
                             Mouse.OverrideCursor = Cursors.Wait;
                         });
-                        if (!SerialPort2.IsOpen)
+                        if (!gsmSerialPort.IsOpen)
                         {
                             try
                             {
-                                SerialPort2.Open();
+                                gsmSerialPort.Open();
                                 opened = true;
                             }
                             catch (Exception) { }
@@ -1604,7 +1604,7 @@ namespace MahAppsExample1
                         {
                             try
                             {
-                                SerialPort2.Close();
+                                gsmSerialPort.Close();
                                 progressStatus = maxProgressStatus;
                                 pingConnectionTimer.Start();
                                 return;
@@ -1631,7 +1631,7 @@ namespace MahAppsExample1
                             if (reset == -1) //not sent yet
                             {
                                 reset = 0;
-                                SerialPort2.WriteLine("MK+USERRESET\r\n");
+                                gsmSerialPort.WriteLine("MK+USERRESET\r\n");
                                 response.Insert(0, "send: MK+USERRESET\n");
                             }
                             else if (reset == 1)//Reset confirmed.
@@ -1718,7 +1718,7 @@ namespace MahAppsExample1
                                 responseReceived = false;
                                 response.Insert(0, "send: " + line.Trim() + "\n");
                                 wrongResponse = false;
-                                SerialPort2.Write(line);
+                                gsmSerialPort.Write(line);
                                 cnt = 0;
                             }
                             else
@@ -1728,7 +1728,7 @@ namespace MahAppsExample1
                                 {
                                     response.Insert(0, "No response\n");
                                     retry = true;
-                                    cleanBuffer(SerialPort2);
+                                    cleanBuffer(gsmSerialPort);
                                     responseReceived = true;
                                     cnt = 0;
                                 }
@@ -1740,7 +1740,7 @@ namespace MahAppsExample1
                         Thread.Sleep(2000);
                         try
                         {
-                            SerialPort2.Close();
+                            gsmSerialPort.Close();
                             writing = false;
                             pingConnectionTimer.Start();
                             return;
@@ -1961,11 +1961,11 @@ namespace MahAppsExample1
                 // One comma follows each failed index, so the number of pieces minus one is the
                 // number of failures. For "2,5," this gives 2.
                 int i = wrongResponseString.Split(new[] { ',' }).Length - 1;
-                string counter = " user";
-                if (i != 1) counter += "s";
+                string userWord = " user";
+                if (i != 1) userWord += "s";
 
                 // Drops the trailing comma, giving "(2,5)".
-                wrongResponseString = "Failed to send " + i.ToString() + counter + ": (" + wrongResponseString.Remove(wrongResponseString.Length - 1) + ")";
+                wrongResponseString = "Failed to send " + i.ToString() + userWord + ": (" + wrongResponseString.Remove(wrongResponseString.Length - 1) + ")";
 
                 Mouse.OverrideCursor = null;
                 readSendText.Text = wrongResponseString;
@@ -2444,8 +2444,8 @@ namespace MahAppsExample1
             });
 
             //Start here the send thread
-            if (usbConnected == 1) new Thread(USBSend2).Start();
-            else if (gsmLinked == 1) new Thread(GSMSend2).Start();
+            if (usbConnected == 1) new Thread(USBSend).Start();
+            else if (gsmLinked == 1) new Thread(GSMSend).Start();
             else return;
             Mouse.OverrideCursor = Cursors.Wait;
         }
@@ -2757,13 +2757,13 @@ namespace MahAppsExample1
 
             if (usbConnected == 1)
             {
-                S_port = SerialPort1;
+                S_port = usbSerialPort;
                 currentPortName = usbPortName;
             }
             else if (gsmLinked == 1)
             {
                 currentPortName = gsmPortName;
-                S_port = SerialPort2;
+                S_port = gsmSerialPort;
             }
             else return;
             SendToControllerButton.IsEnabled = false;
@@ -2825,18 +2825,18 @@ namespace MahAppsExample1
             // Drops the last 4 characters of a line read from the device before it is parsed.
             if (removeEnd) line = line.Remove(line.Length - 4);
             int num_start = line.IndexOf(',') + 1;
-            int reverse_name_start;
-            string mystring1, mystring2;
+            int num_end;
+            string number, name;
 
             Regex regex = new Regex(Regex.Escape(","));
             // The first comma becomes ':', so the next comma separates the number from the name.
             // In "MK+USER:1,123,Bob" the number is "123" and the name is "Bob".
             line = regex.Replace(line, ":", 1);
-            reverse_name_start = line.IndexOf(',');
-            mystring1 = line.Substring(num_start, reverse_name_start - num_start);
-            mystring2 = line.Substring(reverse_name_start + 1);
-            response.Insert(0, "number: " + mystring1 + "; name: " + mystring2);
-            addNewGridItem(row_count++, mystring1, mystring2.TrimEnd());
+            num_end = line.IndexOf(',');
+            number = line.Substring(num_start, num_end - num_start);
+            name = line.Substring(num_end + 1);
+            response.Insert(0, "number: " + number + "; name: " + name);
+            addNewGridItem(row_count++, number, name.TrimEnd());
         }
 
 
@@ -2887,7 +2887,7 @@ namespace MahAppsExample1
             maxProgressStatus = arrayData.Length - 1;
             progressStatus = 0;
             progressTimer.Start();
-            new Thread(GSMSend2).Start();
+            new Thread(GSMSend).Start();
         }
 
 
